@@ -73,19 +73,19 @@ namespace OneStep
             {
                 // Replace removes every "..\" segment, not just the leading one, so a path such as
                 // ..\..\X resolves to one level above Tools rather than two.
-                ApplicationPath = path + "\\" + ApplicationPath.Replace("..\\", string.Empty);
+                ApplicationPath = Path.Combine(path, ApplicationPath.Replace("..\\", string.Empty));
             }
             if (SamplesPath.StartsWith(".."))
             {
-                SamplesPath = path + "\\" + SamplesPath.Replace("..\\", string.Empty);
+                SamplesPath = Path.Combine(path, SamplesPath.Replace("..\\", string.Empty));
             }
             if (ScriptPath.StartsWith(".."))
             {
-                ScriptPath = path + "\\" + ScriptPath.Replace("..\\", string.Empty);
+                ScriptPath = Path.Combine(path, ScriptPath.Replace("..\\", string.Empty));
             }
             if (SyncfusionTestStudioPath.StartsWith(".."))
             {
-                SyncfusionTestStudioPath = path + "\\" + SyncfusionTestStudioPath.Replace("..\\", string.Empty);
+                SyncfusionTestStudioPath = Path.Combine(path, SyncfusionTestStudioPath.Replace("..\\", string.Empty));
             } 
         }
         #endregion
@@ -114,9 +114,7 @@ namespace OneStep
             {
 
                 DirectoryInfo directory = new DirectoryInfo(path);
-                // The first entry is a single pattern containing commas, so it matches no ordinary
-                // file name; in practice only *.txt files get deleted.
-                var fileFormats = new string[] { "*.log, *.suo, *.exe, *.bak,*.dll, *.user", "*.txt" };
+                var fileFormats = new string[] { "*.log", "*.suo", "*.exe", "*.bak", "*.dll", "*.user", "*.txt" };
 
                 foreach (var fileFormat in fileFormats)
                 {
@@ -176,9 +174,9 @@ namespace OneStep
         {
             try
             {
-                if (Directory.Exists(string.Format("{0}\\Output", CurrentDirPath)))
+                if (Directory.Exists(Path.Combine(CurrentDirPath, "Output")))
                 {
-                    DirectoryInfo directory = new DirectoryInfo(string.Format("{0}\\Output", CurrentDirPath));
+                    DirectoryInfo directory = new DirectoryInfo(Path.Combine(CurrentDirPath, "Output"));
                     var fileFormats = new string[] { "*.txt", "*.log", "*.zip" };
 
                     foreach (string fileFormat in fileFormats)
@@ -190,9 +188,9 @@ namespace OneStep
                     }
                 }
 
-                if (Directory.Exists(string.Format("{0}\\Assemblies", CurrentDirPath)))
+                if (Directory.Exists(Path.Combine(CurrentDirPath, "Assemblies")))
                 {
-                    Directory.Delete(string.Format("{0}\\Assemblies", CurrentDirPath), true);
+                    Directory.Delete(Path.Combine(CurrentDirPath, "Assemblies"), true);
                 }
             }
             catch (Exception)
@@ -242,7 +240,7 @@ namespace OneStep
                 // A listed sample folder that does not exist throws here, outside the per-file
                 // try, and ends the whole method.
                 DirectoryInfo directory = new DirectoryInfo(
-                    string.Format(@"{0}\{1}", SamplesPath, sample.Trim()));
+                    Path.Combine(SamplesPath, sample.Trim()));
 
                 foreach (DirectoryInfo subDirectory in directory.GetDirectories())
                 {
@@ -258,7 +256,7 @@ namespace OneStep
                             // target already exists.
                             File.Delete(file.FullName + ".bak");
                             File.Move(file.FullName, file.FullName + ".bak");
-                            File.Move(file.FullName + ".bak", file.FullName);
+                            File.Move(file.FullName + ".new", file.FullName);
                         }
                         catch (Exception exp)
                         {

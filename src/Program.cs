@@ -142,10 +142,10 @@ namespace OneStep
             try
             {
                 Process testStudioProcess = new Process();
-                testStudioProcess.StartInfo.FileName = string.Format("\"{0}\"", @"C:\TestStudioApp\Syncfusion-Test-Studio.exe");
+                testStudioProcess.StartInfo.FileName = SyncfusionTestStudioPath;
                 // The test studio receives the project file path under the parent of Tools, with
                 // /run /exit so it closes when the run ends.
-                testStudioProcess.StartInfo.Arguments = string.Format(@"{0}\{1} /run /exit", path, ProjectName);
+                testStudioProcess.StartInfo.Arguments = string.Format("{0} /run /exit", Path.Combine(path, ProjectName));
                 browserProcess = testStudioProcess;
                 browserProcess.Start();
                 browserProcess.WaitForExit();
@@ -173,21 +173,20 @@ namespace OneStep
             Directory.CreateDirectory(destination);
             
 
-            destination = @"D:\AutomationReports\" + folderName;
+            destination = Path.Combine(@"D:\AutomationReports", folderName);
             Directory.CreateDirectory(destination);
             
-            CopyFolder(new DirectoryInfo(path + "\\Observed Images"), new DirectoryInfo(destination), "Observed Images", path);
-            CopyFolder(new DirectoryInfo(path + "\\Report"), new DirectoryInfo(destination), "Report", path);
+            CopyFolder(new DirectoryInfo(Path.Combine(path, "Observed Images")), new DirectoryInfo(destination), "Observed Images", path);
+            CopyFolder(new DirectoryInfo(Path.Combine(path, "Report")), new DirectoryInfo(destination), "Report", path);
             var dir = new DirectoryInfo(Environment.CurrentDirectory);
 
             FileInfo[] Files = dir.GetFiles();
             foreach (FileInfo file in Files)
             {
-                // FileInfo.ToString here gives the bare name because the files were listed by
-                // GetFiles, so only an exact "BuildFailed.txt" matches.
-                if (file.ToString() == "BuildFailed.txt")
+                // Only a file named exactly "BuildFailed.txt" matches.
+                if (file.Name == "BuildFailed.txt")
                 {
-                    File.Copy(file.FullName, destination + "\\BuildFailed.txt");
+                    File.Copy(file.FullName, Path.Combine(destination, "BuildFailed.txt"));
 
                 }
             }
@@ -231,8 +230,8 @@ namespace OneStep
         /// </summary>
         public static void CopyFolder(DirectoryInfo source, DirectoryInfo target, string newDirectoryName, string currentpath)
         {
-            string full_dirName = target + "\\" + newDirectoryName;
-            DirectoryInfo source_ObservedImage = new DirectoryInfo(currentpath + "\\Report");
+            string full_dirName = Path.Combine(target.ToString(), newDirectoryName);
+            DirectoryInfo source_ObservedImage = new DirectoryInfo(Path.Combine(currentpath, "Report"));
             if (Directory.Exists(full_dirName))
             {
                 var directory = new DirectoryInfo(full_dirName);
@@ -250,7 +249,7 @@ namespace OneStep
                 // Report folder, so images from tests that were not reported are left out.
                 if (newDirectoryName == "Observed Images" && fileExtension == ".png")
                 {
-                    string full_name = source_ObservedImage + "\\" + fi.Name;
+                    string full_name = Path.Combine(source_ObservedImage.ToString(), fi.Name);
                     if (File.Exists(full_name))
                     {
                         fi.CopyTo(Path.Combine(full_dirName, fi.Name));
@@ -263,7 +262,7 @@ namespace OneStep
             }
             foreach (DirectoryInfo source_subDir in source.GetDirectories())
             {
-                string target_subDir = full_dirName + "\\" + source_subDir.Name;
+                string target_subDir = Path.Combine(full_dirName, source_subDir.Name);
                 // Directory.CreateDirectory does nothing when the folder already exists, so this
                 // check never prevents the call.
                 if (!File.Exists(target_subDir))
