@@ -1,25 +1,27 @@
 # Stand-in mail server for OneStep's failed-sample mail, on Debian's python3-aiosmtpd.
-# It listens on 127.0.0.1 port 587 with STARTTLS (a self-signed localhost certificate that it
-# makes once and adds to Mono's user trust store), accepts only the user and password it is started
-# with, and saves every message it receives as a .eml file in the folder it is given.
+# It listens on 127.0.0.1 port 587 with STARTTLS (a self-signed localhost certificate that it makes
+# at each start and adds to Mono's user trust store), accepts only the user and password it is
+# started with, and saves every message it receives as a .eml file in the folder it is given.
 # Usage (as root, for port 587): /usr/bin/python3 smtp_server.py FOLDER USER PASSWORD
 import os
 import signal
 import ssl
 import subprocess
 import sys
+import tempfile
+import time
 
 from aiosmtpd.controller import Controller
 from aiosmtpd.smtp import AuthResult
 
 folder, user, password = sys.argv[1], sys.argv[2].encode(), sys.argv[3].encode()
 os.makedirs(folder, exist_ok=True)
-# One certificate is kept beside this file: cert-sync drops from the store the ones it is not given.
-here = os.path.dirname(os.path.abspath(__file__))
-cert, key = os.path.join(here, "localhost.pem"), os.path.join(here, "localhost.key")
-if not os.path.exists(cert):
-    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=localhost",
-                    "-keyout", key, "-out", cert], check=True, capture_output=True)
+# Mono's store names a certificate by its subject, so each one gets its own subject: one with the
+# same subject as a stored one would replace it and then be removed with it.
+keys = tempfile.mkdtemp()
+cert, key = os.path.join(keys, "cert.pem"), os.path.join(keys, "key.pem")
+subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-keyout", key, "-out", cert,
+                "-subj", "/O=OneStep mail stand-in %d/CN=localhost" % time.time_ns()], check=True, capture_output=True)
 subprocess.run(["cert-sync", "--user", cert], check=True, capture_output=True)
 context = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
 context.set_ciphers("DEFAULT:@SECLEVEL=0")
