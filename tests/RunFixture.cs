@@ -20,10 +20,9 @@ namespace OneStep.Tests
         public const string Svn = "https://svn.example/samples";
 
         public string Root { get; private set; }
-        public string Tools { get; private set; }
         public string Output { get; private set; }
         public int ExitCode { get; private set; }
-        public XmlDocument Config { get; private set; }
+        private readonly XmlDocument config = new XmlDocument();
 
         public RunFixture()
         {
@@ -33,18 +32,17 @@ namespace OneStep.Tests
                 repo = Path.GetDirectoryName(repo);
             }
             Root = Path.Combine(Path.GetTempPath(), "onestep-" + Guid.NewGuid().ToString("N"));
-            Tools = Path.Combine(Root, "Tools");
-            Directory.CreateDirectory(Tools);
+            string tools = Path.Combine(Root, "Tools");
+            Directory.CreateDirectory(tools);
             foreach (string file in Directory.GetFiles(Path.Combine(repo, "Tools")))
             {
-                File.Copy(file, Path.Combine(Tools, Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(tools, Path.GetFileName(file)));
             }
-            Config = new XmlDocument();
-            Config.Load(Path.Combine(Tools, "OneStep.exe.config"));
+            config.Load(Path.Combine(tools, "OneStep.exe.config"));
             SetConfig("Project.Name", "Grid.sts");
             SetConfig("RESX.Samples", "ResxSample");
             SetConfig("Data.Path", "../Data");
-            Config.Save(Path.Combine(Tools, "OneStep.exe.config"));
+            config.Save(Path.Combine(tools, "OneStep.exe.config"));
 
             Write(@"stubs/test-studio.sh", File.ReadAllText(Path.Combine(repo, "stubs", "test-studio.sh")));
             Start("chmod", "+x stubs/test-studio.sh", Root).WaitForExit();
@@ -82,7 +80,7 @@ namespace OneStep.Tests
             smtp.StandardOutput.ReadLine();
             try
             {
-                Process run = Start("mono", string.Format("OneStep.exe {0} {1}", Path.Combine(Root, "Feed"), Svn), Tools);
+                Process run = Start("mono", string.Format("OneStep.exe {0} {1}", Path.Combine(Root, "Feed"), Svn), tools);
                 Output = run.StandardOutput.ReadToEnd();
                 run.WaitForExit();
                 ExitCode = run.ExitCode;
@@ -96,15 +94,15 @@ namespace OneStep.Tests
 
         public string GetConfig(string key)
         {
-            return ((XmlElement)Config.SelectSingleNode("//add[@key='" + key + "']")).GetAttribute("value");
+            return ((XmlElement)config.SelectSingleNode("//add[@key='" + key + "']")).GetAttribute("value");
         }
 
         private void SetConfig(string key, string value)
         {
-            XmlElement setting = Config.CreateElement("add");
+            XmlElement setting = config.CreateElement("add");
             setting.SetAttribute("key", key);
             setting.SetAttribute("value", value);
-            Config.SelectSingleNode("//appSettings").AppendChild(setting);
+            config.SelectSingleNode("//appSettings").AppendChild(setting);
         }
 
         private void Write(string relativePath, string text)
