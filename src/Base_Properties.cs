@@ -310,6 +310,7 @@ namespace OneStep
             }
             updateAssembliesProcess.Start();
             updateAssembliesProcess.WaitForExit();
+            updateAssembliesProcess.Close();
         }
         #endregion
 

@@ -72,14 +72,15 @@ namespace OneStep
                 }
                 catch (Exception ex)
                 {
-                    // Errors are only collected in the local list and are never written out, so a
-                    // mail that fails all three attempts is not reported.
                     LstLogs.Add(ex.Message);
                     LstLogs.Add(string.Format("Sending Mail Attemp - {0}", Attemp.ToString()));
                     Thread.Sleep(10000);
                     Attemp++;
                 }
             }
+            LstLogs.ForEach(Console.WriteLine);
+            mailMessage.Dispose();
+            smtp.Dispose();
         }
         #endregion
 

@@ -152,8 +152,10 @@ namespace OneStep
                 browserProcess.Close();
                 Thread.Sleep(new TimeSpan(0, 0, 15));
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                Console.WriteLine(exp.Message + "\n\n" + exp.StackTrace);
+                return;
             }
             Console.WriteLine("Preparing files for uploading in Artifacts...");
             

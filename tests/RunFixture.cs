@@ -26,19 +26,8 @@ namespace OneStep.Tests
 
         public RunFixture()
         {
-            string repo = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(repo, "stubs")))
-            {
-                repo = Path.GetDirectoryName(repo);
-            }
-            Root = Path.Combine(Path.GetTempPath(), "onestep-" + Guid.NewGuid().ToString("N"));
+            string repo = Prepare();
             string tools = Path.Combine(Root, "Tools");
-            Directory.CreateDirectory(tools);
-            foreach (string file in Directory.GetFiles(Path.Combine(repo, "Tools")))
-            {
-                File.Copy(file, Path.Combine(tools, Path.GetFileName(file)));
-            }
-            config.Load(Path.Combine(tools, "OneStep.exe.config"));
             SetConfig("Project.Name", "Grid.sts");
             SetConfig("RESX.Samples", "ResxSample");
             SetConfig("Data.Path", "../Data");
@@ -80,16 +69,52 @@ namespace OneStep.Tests
             smtp.StandardOutput.ReadLine();
             try
             {
-                Process run = Start("mono", string.Format("OneStep.exe {0} {1}", Path.Combine(Root, "Feed"), Svn), tools);
-                Output = run.StandardOutput.ReadToEnd();
-                run.WaitForExit();
-                ExitCode = run.ExitCode;
+                Run();
             }
             finally
             {
                 smtp.Kill();
                 smtp.WaitForExit();
             }
+        }
+
+        /// <summary>
+        /// A run with no samples whose test studio is the given program.
+        /// </summary>
+        protected RunFixture(string testStudioPath)
+        {
+            Prepare();
+            SetConfig("TestStudio.Path", testStudioPath);
+            config.Save(Path.Combine(Root, "Tools", "OneStep.exe.config"));
+            Directory.CreateDirectory(Path.Combine(Root, "Observed Images"));
+            Directory.CreateDirectory(Path.Combine(Root, "Report"));
+            Run();
+        }
+
+        private string Prepare()
+        {
+            string repo = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(repo, "stubs")))
+            {
+                repo = Path.GetDirectoryName(repo);
+            }
+            Root = Path.Combine(Path.GetTempPath(), "onestep-" + Guid.NewGuid().ToString("N"));
+            string tools = Path.Combine(Root, "Tools");
+            Directory.CreateDirectory(tools);
+            foreach (string file in Directory.GetFiles(Path.Combine(repo, "Tools")))
+            {
+                File.Copy(file, Path.Combine(tools, Path.GetFileName(file)));
+            }
+            config.Load(Path.Combine(tools, "OneStep.exe.config"));
+            return repo;
+        }
+
+        private void Run()
+        {
+            Process run = Start("mono", string.Format("OneStep.exe {0} {1}", Path.Combine(Root, "Feed"), Svn), Path.Combine(Root, "Tools"));
+            Output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+            ExitCode = run.ExitCode;
         }
 
         public string GetConfig(string key)
@@ -99,7 +124,7 @@ namespace OneStep.Tests
 
         private void SetConfig(string key, string value)
         {
-            XmlElement setting = config.CreateElement("add");
+            XmlElement setting = (XmlElement)config.SelectSingleNode("//add[@key='" + key + "']") ?? config.CreateElement("add");
             setting.SetAttribute("key", key);
             setting.SetAttribute("value", value);
             config.SelectSingleNode("//appSettings").AppendChild(setting);

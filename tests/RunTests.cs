@@ -126,6 +126,31 @@ namespace OneStep.Tests
         }
     }
 
+    public class MissingTestStudioRun : RunFixture
+    {
+        public MissingTestStudioRun() : base(@"..\stubs/missing.sh")
+        {
+        }
+    }
+
+    public class MissingTestStudioTests : IClassFixture<MissingTestStudioRun>
+    {
+        private readonly RunFixture run;
+
+        public MissingTestStudioTests(MissingTestStudioRun run)
+        {
+            this.run = run;
+        }
+
+        [Fact]
+        public void FailedStartIsReportedAndNoArtifactsArePrepared()
+        {
+            Assert.Contains("Cannot find the specified file", run.Output);
+            Assert.DoesNotContain("Preparing files for uploading to Artifacts...", run.Output);
+            Assert.False(Directory.Exists(Path.Combine(run.Root, @"Tools/D:\AutomationReports")));
+        }
+    }
+
     public class CleanFilesAndFoldersTests
     {
         [Fact]
