@@ -20,17 +20,16 @@ namespace OneStep
         private string scriptPath=null; 
         private string suiteName=null;
         private string suitePath=null;
-        private string tc_Path = null;
+        private string testStudioPath = null;
         private string version = null; 
         private string data=null; 
-        private string testedappa=null;
+        private string testedApp=null;
         private string host = null; 
         private string sender = null; 
         private string receiver = null; 
         private string password = null; 
         private string serverIP = null;
         private string logo = null;
-        private string projectname = null;
         private string appPath = null;
         /// <summary>
         /// Every setting is read through the obsolete ConfigurationSettings.AppSettings, which
@@ -370,8 +369,8 @@ namespace OneStep
 
         public string SyncfusionTestStudioPath
         {
-            get { return tc_Path; }
-            set { tc_Path = value; }
+            get { return testStudioPath; }
+            set { testStudioPath = value; }
         } 
 
         public string Version
@@ -388,8 +387,8 @@ namespace OneStep
 
         public string TestedApp
         {
-            get { return testedappa; }
-            set { testedappa = value; }
+            get { return testedApp; }
+            set { testedApp = value; }
         }
 
 
