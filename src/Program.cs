@@ -38,7 +38,6 @@ namespace OneStep
         /// </summary>
         private void SubMain()
         {
-            Process browserProcess = new Process();
             CleanFilesAndFolders cleanFilesAndFolders = new CleanFilesAndFolders();
             CleanLocalFiles();
             Console.WriteLine("Cleanning unwanted files and folders." + System.Environment.NewLine + "Please wait...");
@@ -146,10 +145,9 @@ namespace OneStep
                 // The test studio receives the project file path under the parent of Tools, with
                 // /run /exit so it closes when the run ends.
                 testStudioProcess.StartInfo.Arguments = string.Format("{0} /run /exit", Path.Combine(path, ProjectName));
-                browserProcess = testStudioProcess;
-                browserProcess.Start();
-                browserProcess.WaitForExit();
-                browserProcess.Close();
+                testStudioProcess.Start();
+                testStudioProcess.WaitForExit();
+                testStudioProcess.Close();
                 Thread.Sleep(new TimeSpan(0, 0, 15));
             }
             catch (Exception exp)
@@ -207,7 +205,7 @@ namespace OneStep
             if (!string.IsNullOrEmpty(applicationFilePath))
             {
                 string[] applicationPath = applicationFilePath.Split('\\');
-                if (applicationPath.Count() > 0 && applicationPath.Count() == 2)
+                if (applicationPath.Count() == 2)
                 {
                     foreach (string name in applicationPath)
                     {
@@ -233,7 +231,7 @@ namespace OneStep
         public static void CopyFolder(DirectoryInfo source, DirectoryInfo target, string newDirectoryName, string currentpath)
         {
             string full_dirName = Path.Combine(target.ToString(), newDirectoryName);
-            DirectoryInfo source_ObservedImage = new DirectoryInfo(Path.Combine(currentpath, "Report"));
+            DirectoryInfo source_Report = new DirectoryInfo(Path.Combine(currentpath, "Report"));
             if (Directory.Exists(full_dirName))
             {
                 var directory = new DirectoryInfo(full_dirName);
@@ -251,7 +249,7 @@ namespace OneStep
                 // Report folder, so images from tests that were not reported are left out.
                 if (newDirectoryName == "Observed Images" && fileExtension == ".png")
                 {
-                    string full_name = Path.Combine(source_ObservedImage.ToString(), fi.Name);
+                    string full_name = Path.Combine(source_Report.ToString(), fi.Name);
                     if (File.Exists(full_name))
                     {
                         fi.CopyTo(Path.Combine(full_dirName, fi.Name));
@@ -290,7 +288,6 @@ namespace OneStep
             Process process = System.Diagnostics.Process.Start(procStartInfo);
             process.BeginOutputReadLine();
             process.WaitForExit();
-            int exitCode = process.ExitCode;
         }
     }
 }
