@@ -12,22 +12,22 @@ namespace OneStep
 {
     class FailedSampleDetails_Mail : Base_Properties
     {
-        #region Private Methods
-        public void SendAutomationStartedMail(string Failedsample)
+        #region Public Methods
+        public void SendFailedSamplesMail(string failedSamplesFile)
         {
 
             // Mail is skipped silently when any SMTP setting is missing from the config file, so a
             // run without mail settings still completes.
             if (Host == null || Sender == null || Receiver == null || Password == null ) return;
             IPHostEntry host;
-            string ip = Dns.GetHostName();
-            host = Dns.GetHostEntry(ip);
+            string hostName = Dns.GetHostName();
+            host = Dns.GetHostEntry(hostName);
             // First throws when the machine has no IPv4 address; only the first IPv4 entry is
             // shown in the body.
             IPAddress ipaddress = host.AddressList.Where(n => n.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).First();
-            System.Collections.Generic.List<string> LstLogs = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.List<string> lstLogs = new System.Collections.Generic.List<string>();
             // GetBody must run before the view is built because it creates the shared inline logo
-            // resource that line 31 attaches.
+            // resource that the HTML view attaches.
             string bodyContent = GetBody(ipaddress);
             // The HTML view carries the logo as a linked resource so the img tag's cid reference
             // resolves inside the message.
@@ -44,7 +44,7 @@ namespace OneStep
             // project name containing braces makes string.Format throw.
             mailMessage.Subject = string.Format("Sample failed in this project " + ProjectName);
             // Create  the file attachment for this e-mail message.  
-            Attachment data = new Attachment(Failedsample);
+            Attachment data = new Attachment(failedSamplesFile);
             // Add the file attachment to this e-mail message.  
             mailMessage.Attachments.Add(data);
             // Port 587 with EnableSsl uses STARTTLS submission; the host must accept authenticated
@@ -53,32 +53,31 @@ namespace OneStep
             smtp.EnableSsl = true;
             smtp.UseDefaultCredentials = false;
             SecureString passwordSecure = new SecureString();
-            string pwd = Password;
-            foreach (char c in pwd)
+            foreach (char c in Password)
             {
                 passwordSecure.AppendChar(c);
             }
             smtp.Credentials = new NetworkCredential(Sender, passwordSecure);
             // Up to three attempts with a ten second pause after each failure; setting the counter
             // to 3 ends the loop after a successful send.
-            int Attemp = 0;
-            while (Attemp < 3)
+            int attempt = 0;
+            while (attempt < 3)
             {
                 try
                 {
                     smtp.Send(mailMessage);
-                    LstLogs.Add("Automation status has been sent...");
-                    Attemp = 3;
+                    lstLogs.Add("Automation status has been sent...");
+                    attempt = 3;
                 }
                 catch (Exception ex)
                 {
-                    LstLogs.Add(ex.Message);
-                    LstLogs.Add(string.Format("Sending Mail Attemp - {0}", Attemp.ToString()));
+                    lstLogs.Add(ex.Message);
+                    lstLogs.Add(string.Format("Sending Mail Attemp - {0}", attempt));
                     Thread.Sleep(10000);
-                    Attemp++;
+                    attempt++;
                 }
             }
-            LstLogs.ForEach(Console.WriteLine);
+            lstLogs.ForEach(Console.WriteLine);
             mailMessage.Dispose();
             smtp.Dispose();
         }
@@ -92,10 +91,8 @@ namespace OneStep
         private static LinkedResource inline;
         private string GetBody(IPAddress ip)
         {
-            // Uses the 12-hour clock without an AM/PM marker, for example "05 Mar 2024 03:07:09".
-            string mailDate = DateTime.Now.ToString("dd MMM yyyy hh:mm:ss");
             StringBuilder newBody = new StringBuilder();
-            inline = new LinkedResource(Logo.ToString(), "image/jpeg");
+            inline = new LinkedResource(Logo, "image/jpeg");
             // A fresh Guid keeps the content id unique, so the body's cid reference matches only
             // this resource.
             inline.ContentId = Guid.NewGuid().ToString();

@@ -55,7 +55,7 @@ namespace BuildSampleConsole
             if (failedSamples.Count > 0)
             {
                 File.WriteAllLines(failedFile, failedSamples);
-                new OneStep.FailedSampleDetails_Mail().SendAutomationStartedMail(failedFile);
+                new OneStep.FailedSampleDetails_Mail().SendFailedSamplesMail(failedFile);
             }
         }
     }
